@@ -101,7 +101,7 @@ internal sealed class AudioLibraryConnection : IAudioLibraryConnection
                     try
                     {
                         bool v4 = family == AddressFamily.InterNetwork;
-                        socket.SetSocketOption(v4 ? SelbeTo.IP : SelbeTo.IPv6,
+                        socket.SetSocketOption(v4 ? SocketOptionLevel.IP : SocketOptionLevel.IPv6,
                             UnicastInterface,
                             v4 ? IPAddress.HostToNetworkOrder(index.Value) : index.Value);
                         socket.Bind(new IPEndPoint(address, 0));

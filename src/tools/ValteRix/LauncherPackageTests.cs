@@ -22,7 +22,7 @@ internal static class LauncherPackageTests
         using var rsa = RSA.Create(2048);
         var publicKey = Convert.ToBase64String(rsa.ExportSubjectPublicKeyInfo());
         var release = new LauncherRelease("synthetic", "1.0.0",
-            "https://www.mrtechiq.com/BuildYourBusiness/downloads/synthetic/app.zip",
+            "https://www.quavezo.com/BuildYourBusiness/downloads/synthetic/app.zip",
             new string('a', 64), 1234, "app.exe", "", "");
         release = release with { signature = Convert.ToBase64String(
             rsa.SignData(Encoding.UTF8.GetBytes(LauncherPackages.Canonical(release)),

@@ -1,0 +1,4 @@
+(()=>{if(window.top!==window)return;const pending=new Map();let next=0;
+chrome.webview.addEventListener('message',e=>{const p=e.data&&pending.get(e.data.id);if(!p)return;pending.delete(e.data.id);e.data.error?p.reject(Error(e.data.error)):p.resolve(e.data.value);});
+const send=(type,fields)=>new Promise((resolve,reject)=>{const id='speech-'+(++next);pending.set(id,{resolve,reject});chrome.webview.postMessage({...fields,id,type});});
+window.SeldaVanSpeech=Object.freeze({prepare:()=>send('speech-prepare'),synthesize:(text,lang,voice,rate)=>send('speech-synthesize',{text,lang,voice,rate}),infer:(pcm16Base64,sampleRate)=>send('speech-infer',{pcm16Base64,sampleRate}),cancel:()=>send('speech-cancel'),licenses:()=>send('speech-licenses')});window.dispatchEvent(new Event('seldavan-speech-ready'));})();
