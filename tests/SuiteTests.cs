@@ -69,4 +69,20 @@ public class SuiteTests
         Assert.Throws<ArgumentException>(() => WorkspaceCloseGuard.CleanupScript("x;alert(1)"));
         Assert.Contains("window.$key_1", WorkspaceCloseGuard.BeginScript("$key_1"));
     }
+
+    [Fact]
+    public void BridgesTheWindowInjectsAreEmbeddedScripts()
+    {
+        foreach (var name in new[] { "suite-bridge", "launcher-bridge", "bundled-speech-bridge", "audio-library-bridge" })
+        {
+            using var stream = typeof(NavigationPolicy).Assembly.GetManifestResourceStream($"LanleLia.{name}.js");
+            Assert.NotNull(stream);
+            var file = Path.Combine(Path.GetTempPath(), $"{name}-{Guid.NewGuid():N}.js");
+            using (var copy = File.Create(file)) stream.CopyTo(copy);
+            using var node = System.Diagnostics.Process.Start("node", ["--check", file]);
+            node.WaitForExit();
+            File.Delete(file);
+            Assert.Equal(0, node.ExitCode);
+        }
+    }
 }
