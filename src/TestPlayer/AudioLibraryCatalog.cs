@@ -31,7 +31,7 @@ internal sealed class AudioLibraryCatalog(string libraryId, IReadOnlyList<AudioL
             archive = document.RootElement.GetProperty("archive").GetString()!;
             assets = document.RootElement.GetProperty("assets").Deserialize<AudioLibraryAsset[]>(new JsonSerializerOptions(JsonSerializerDefaults.Web))!;
         }
-        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException or NullReferenceException) { throw new IOException("audio_catalog_invalid"); }
+        catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException) { throw new IOException("audio_catalog_invalid"); }
         if (string.IsNullOrEmpty(libraryId) || assets is null || assets.Any(a => a is null)) throw new IOException("audio_catalog_invalid");
         if (archive != Archive) throw new IOException("audio_catalog_source");
         foreach (var asset in assets)
