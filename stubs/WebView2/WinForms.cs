@@ -32,7 +32,7 @@ namespace Microsoft.Web.WebView2.WinForms
             base.OnPaint(e);
             if (CoreWebView2 == null) return;
             var text = CoreWebView2.Source + (CoreWebView2.Unreached != null ? "\n\nThis address could not be reached." : "");
-            TextRenderer.DrawText(e.Graphics, text, Font, ClientRectangle, ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
+            TextRenderer.DrawText(e.Graphics, text, Font, ClientRectangle, ForeColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak | TextFormatFlags.NoPrefix);
         }
     }
 }
