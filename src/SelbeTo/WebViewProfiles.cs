@@ -30,7 +30,13 @@ namespace SelbeTo
                 !uri.AbsolutePath.StartsWith("/BuildYourBusiness/", StringComparison.Ordinal)) return false;
             if (uri.Scheme == "https" && uri.IsDefaultPort)
                 return uri.Host == "quavezo.com" || uri.Host == "www.quavezo.com" || uri.Host == "mrtechiq.com" || uri.Host == "www.mrtechiq.com";
-            return local && uri.Scheme == "http" && uri.Port == 8088 && (uri.Host == "127.0.0.1" || uri.Host == "localhost");
+            return local && LocalOrigin(uri);
+        }
+
+        // The local development server on this machine.
+        internal static bool LocalOrigin(Uri uri)
+        {
+            return uri.Scheme == "http" && uri.Port == 8088 && String.IsNullOrEmpty(uri.UserInfo) && (uri.Host == "127.0.0.1" || uri.Host == "localhost");
         }
     }
 }

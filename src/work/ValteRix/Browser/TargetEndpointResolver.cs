@@ -9,8 +9,7 @@ internal static class TargetEndpointResolver
 
     // The local development server that the bridges and blob prefixes name.
     internal static bool IsTrustedLocalOrigin(string? url)
-        => Uri.TryCreate(url, UriKind.Absolute, out var parsed) && parsed.Scheme == Uri.UriSchemeHttp && parsed.Port == 8088 &&
-           string.IsNullOrEmpty(parsed.UserInfo) && parsed.Host is "127.0.0.1" or "localhost";
+        => Uri.TryCreate(url, UriKind.Absolute, out var parsed) && WebViewProfiles.LocalOrigin(parsed);
 }
 
 internal static class WebViewRuntime
