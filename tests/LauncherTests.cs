@@ -92,6 +92,19 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public async Task FailedShortcutKeepsThePreviousVersion()
+    {
+        await Install();
+        // Without a test transport Activate makes the WScript.Shell shortcut, which fails here.
+        using var shell = new LauncherPackages(_ => { }, Path.Combine(root, "apps"));
+        var unpacked = Directory.CreateDirectory(Path.Combine(root, "unpacked")).FullName;
+        File.WriteAllText(Path.Combine(unpacked, "app.exe"), "");
+        Assert.ThrowsAny<Exception>(() => shell.Activate(new LauncherRelease("synthetic", "1.1.0", "", "", 1, "app.exe", "", ""), unpacked));
+        Assert.Equal("1.0.0", packages.Installed("synthetic")?.version);
+        Assert.False(Directory.Exists(Path.Combine(root, "apps", "synthetic", "versions", "1.1.0")));
+    }
+
+    [Fact]
     public async Task OpenStartsTheInstalledEntryPoint()
     {
         await Install();

@@ -76,4 +76,21 @@ public class PayloadTests
         Directory.Delete(result.GetProperty("Directory").GetString()!, true);
         Directory.Delete(fixture, true);
     }
+
+    [Fact]
+    public async Task InstallThatFailsVerificationLeavesNoStage()
+    {
+        var fixture = Directory.CreateTempSubdirectory("payload-").FullName;
+        MakeFixture(fixture);
+        var zip = Path.Combine(fixture, "EnglishMaster-1.1.13-win-x64-full-audio-portable.zip");
+        var bytes = File.ReadAllBytes(zip); bytes[^1] ^= 1; File.WriteAllBytes(zip, bytes);
+        using var row = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(fixture, "catalog-entry.json")));
+        var versions = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "SeldaVan", "Apps", "english_master", "versions");
+        string[] Stages() => Directory.Exists(versions) ? Directory.GetDirectories(versions, ".stage-*") : [];
+        var before = Stages();
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => ManagedEnglishPayload.Install(zip, row.RootElement));
+        Assert.Equal("package_hash_mismatch", error.Message);
+        Assert.Equal(before, Stages());
+        Directory.Delete(fixture, true);
+    }
 }

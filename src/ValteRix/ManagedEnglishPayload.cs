@@ -470,6 +470,7 @@ internal static class ManagedEnglishPayload
     {
         Package package = Parse(row);
         using Mutex mutex = Lock();
+        string? stage = null;
         try
         {
             string versions = Versions;
@@ -477,7 +478,7 @@ internal static class ManagedEnglishPayload
             Need(new DriveInfo(Path.GetPathRoot(versions)!).AvailableFreeSpace >= checked(package.UnpackedBytes + 64L * 1024 * 1024),
                 "full_install_disk_space_required");
             Directory.CreateDirectory(versions);
-            string stage = Path.Combine(versions, ".stage-" + Guid.NewGuid().ToString("N"));
+            stage = Path.Combine(versions, ".stage-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(stage);
             string final = ManagedDirectory(Path.Combine(versions, $"{package.Version}-{package.Sha256[..16]}"));
             OwnedFile[] files; Ownership ownership; string markerHash;
@@ -517,6 +518,11 @@ internal static class ManagedEnglishPayload
                 }
             }
             return new { success = true, restartRequired = false };
+        }
+        catch when (stage is not null && Directory.Exists(stage))
+        {
+            try { Directory.Delete(stage, true); } catch (IOException) { }
+            throw;
         }
         finally { mutex.ReleaseMutex(); }
     });

@@ -149,11 +149,11 @@ internal sealed class LauncherPackages : IDisposable
   var version=Path.Combine(appRoot,"versions",release.version);Directory.CreateDirectory(Path.GetDirectoryName(version)!);
   if(Directory.Exists(version))throw new InvalidOperationException("version_directory_exists");
   Directory.Move(unpacked,version);
-  var currentTemp=Path.Combine(appRoot,"current.next.json");
+  var currentTemp=Path.Combine(appRoot,"current.next.json");var current=Path.Combine(appRoot,"current.json");var previous=File.Exists(current)?File.ReadAllText(current):null;var replaced=false;
   try
   {
    File.WriteAllText(currentTemp,JsonSerializer.Serialize(new LauncherInstall(release.id,release.version,release.entryPoint,version)));
-   File.Move(currentTemp,Path.Combine(appRoot,"current.json"),true);
+   File.Move(currentTemp,current,true);replaced=true;
    var shortcut=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),release.id=="mustamsakati"?"Mr. ID Studio - Mustamsakati.lnk":"Mr. Tech "+release.id+".lnk");
    if(!isTestTransport)
    {
@@ -162,7 +162,7 @@ internal sealed class LauncherPackages : IDisposable
     System.Runtime.InteropServices.Marshal.FinalReleaseComObject(link);System.Runtime.InteropServices.Marshal.FinalReleaseComObject(shell);
    }
   }
-  catch{RemoveManaged(version);throw;}
+  catch{if(replaced){if(previous==null)File.Delete(current);else{File.WriteAllText(currentTemp,previous);File.Move(currentTemp,current,true);}}RemoveManaged(version);throw;}
  }
  static string Shortcut(string id)=>Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),id=="mustamsakati"?"Mr. ID Studio - Mustamsakati.lnk":"Mr. Tech "+id+".lnk");
  static void EnsureNotRunning(string folder){foreach(var process in System.Diagnostics.Process.GetProcesses()){using(process){try{var path=process.MainModule?.FileName;if(path!=null&&path.StartsWith(folder+Path.DirectorySeparatorChar,StringComparison.OrdinalIgnoreCase))throw new InvalidOperationException("close_application_before_update");}catch(System.ComponentModel.Win32Exception){continue;}catch(InvalidOperationException exception)when(exception.Message!="close_application_before_update"){continue;}catch(NotSupportedException){continue;}}}}
