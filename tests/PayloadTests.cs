@@ -82,9 +82,9 @@ public class PayloadTests
     {
         var fixture = Directory.CreateTempSubdirectory("payload-").FullName;
         MakeFixture(fixture);
-        var zip = Path.Combine(fixture, "EnglishMaster-1.1.13-win-x64-full-audio-portable.zip");
-        var bytes = File.ReadAllBytes(zip); bytes[^1] ^= 1; File.WriteAllBytes(zip, bytes);
         using var row = JsonDocument.Parse(File.ReadAllBytes(Path.Combine(fixture, "catalog-entry.json")));
+        var zip = Path.Combine(fixture, row.RootElement.GetProperty("file").GetString()!);
+        var bytes = File.ReadAllBytes(zip); bytes[^1] ^= 1; File.WriteAllBytes(zip, bytes);
         var versions = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "SeldaVan", "Apps", "english_master", "versions");
         string[] Stages() => Directory.Exists(versions) ? Directory.GetDirectories(versions, ".stage-*") : [];
         var before = Stages();
