@@ -181,7 +181,7 @@ internal static class ManagedEnglishPayload
             Need(entries.TryAdd(name, entry), "duplicate_archive_path");
             int attributes = entry.ExternalAttributes >> 16 & 0xF000;
             Need(attributes is 0 or 0x8000, "archive_link_or_directory");
-            Need((entry.ExternalAttributes & 0x400) == 0, "archive_reparse_point");
+            Need((entry.ExternalAttributes & (int)FileAttributes.ReparsePoint) == 0, "archive_reparse_point");
             Need(entry.Length >= 0 && entry.Length <= 17_179_869_184L, "invalid_archive_entry_size");
             total = checked(total + entry.Length);
             Need(total <= package.UnpackedBytes, "archive_exceeds_declared_size");

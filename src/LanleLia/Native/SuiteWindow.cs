@@ -48,7 +48,7 @@ sealed class SuiteWindow : Form {
     NativeOutput? output;
     bool audioDrained;
     bool ready, closing, mayClose;
-    string homeUrl = "https://quavezo.com/BuildYourBusiness/launcher.php", lastUrl = "https://quavezo.com/BuildYourBusiness/launcher.php";
+    string homeUrl = NavigationPolicy.Home, lastUrl = NavigationPolicy.Home;
     internal SuiteWindow(string[]? args = null) {
         launchArgs = args ?? Array.Empty<string>();
         resolvedTarget = TargetEndpointResolver.Resolve(launchArgs);

@@ -55,7 +55,7 @@ internal sealed class AudioLibraryConnection : IAudioLibraryConnection
     private async ValueTask<Stream> Connect(SocketsHttpConnectionContext context, CancellationToken cancellation)
     {
         Check();
-        Uri archive = new("https://downloads.example/library/full-audio/english-master-1.1.14/windows/EnglishMaster-1.1.14-win-x64-full-audio-portable.zip");
+        Uri archive = new(AudioLibraryCatalog.Archive);
         if (context.InitialRequestMessage.RequestUri != archive || context.DnsEndPoint.Host != archive.Host || context.DnsEndPoint.Port != 443)
         {
             throw new IOException("audio_range_rejected");

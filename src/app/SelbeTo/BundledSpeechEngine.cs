@@ -24,7 +24,7 @@ internal sealed class BundledSpeechEngine : IDisposable {
 
     internal static object[] Voices() => Names.Select((name, index) => new { id = name, language = Languages[index], available = true, premium = false, offline = true }).ToArray();
 
-    static BundledSpeechEngine() => NativeLibrary.SetDllImportResolver(typeof(OfflineTts).Assembly, (name, _, _) => name == "sherpa-onnx-c-api" ? NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "speech-runtime", name + ".dll")) : IntPtr.Zero);
+    static BundledSpeechEngine() => NativeLibrary.SetDllImportResolver(typeof(OfflineTts).Assembly, (name, _, _) => name == Dll.Filename ? NativeLibrary.Load(Path.Combine(AppContext.BaseDirectory, "speech-runtime", name + ".dll")) : IntPtr.Zero);
 
     internal Task Prepare() {
         lock (preparationLock) {

@@ -102,7 +102,7 @@ internal sealed class LauncherPackages : IDisposable
 		     if(type=="launcher-uninstall"){
 		      if(transfer!=null)throw new InvalidOperationException("download_busy");
 		      var target=Child(app);if(Installed(app)==null)throw new InvalidOperationException("application_not_installed");EnsureNotRunning(target);RemoveManaged(target);
-		      var shortcut=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),app=="mustamsakati"?"Mr. ID Studio - Mustamsakati.lnk":"Mr. Tech "+app+".lnk");if(File.Exists(shortcut))File.Delete(shortcut);return new{ok=true,snapshot=Snapshot()};
+		      var shortcut=Shortcut(app);if(File.Exists(shortcut))File.Delete(shortcut);return new{ok=true,snapshot=Snapshot()};
 		     }
 		     if(type=="launcher-install")
      {
@@ -154,7 +154,7 @@ internal sealed class LauncherPackages : IDisposable
   {
    File.WriteAllText(currentTemp,JsonSerializer.Serialize(new LauncherInstall(release.id,release.version,release.entryPoint,version)));
    File.Move(currentTemp,current,true);replaced=true;
-   var shortcut=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs),release.id=="mustamsakati"?"Mr. ID Studio - Mustamsakati.lnk":"Mr. Tech "+release.id+".lnk");
+   var shortcut=Shortcut(release.id);
    if(!isTestTransport)
    {
     dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")!)!;
