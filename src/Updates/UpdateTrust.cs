@@ -47,7 +47,7 @@ public static class UpdateTrust
         string message = string.Join("\n", "SELDAVAN_UPDATE_V1", app, platform, version,
             code.ToString(CultureInfo.InvariantCulture), url, hash, bytes.ToString(CultureInfo.InvariantCulture));
         using RSA rsa = RSA.Create();
-        rsa.ImportSubjectPublicKeyInfo((ReadOnlySpan<byte>)Convert.FromBase64String(publicKey.Trim()),
+        rsa.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey.Trim()),
             out int bytesRead);
         if (bytesRead != Convert.FromBase64String(publicKey.Trim()).Length || rsa.KeySize < 2048
             || !rsa.VerifyData(Encoding.UTF8.GetBytes(message), Convert.FromBase64String(S("signature")),

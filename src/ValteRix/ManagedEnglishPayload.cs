@@ -320,8 +320,7 @@ internal static class ManagedEnglishPayload
         Need(texts.Count == count && texts.Values.All(v => v is "en" or "ar") &&
             texts.Values.Contains("en") && texts.Values.Contains("ar"), "embedded_inventory_language_mismatch");
         string manifestPath = Child(stage, "speech-recorded/manifest.json");
-        string actualManifestHash = Sha(manifestPath);
-        Need(actualManifestHash == package.Audio.GetProperty("manifestSHA256").GetString(), "audio_manifest_changed");
+        Need(Sha(manifestPath) == package.Audio.GetProperty("manifestSHA256").GetString(), "audio_manifest_changed");
         using JsonDocument manifest = JsonFile(manifestPath, 4 << 20);
         JsonElement manifestRoot = manifest.RootElement;
         Need(manifestRoot.GetProperty("version").GetInt32() == 2 &&
@@ -346,8 +345,7 @@ internal static class ManagedEnglishPayload
                 Sha(packPath) == meta.GetProperty("packSHA256").GetString(), "audio_pack_changed");
             using JsonDocument index = JsonFile(indexPath, 2 << 20);
             Need(index.RootElement.GetProperty("version").GetInt32() == 2, "invalid_audio_index");
-            JsonElement entriesRoot = index.RootElement.GetProperty("entries");
-            var entries = entriesRoot.EnumerateObject().ToArray();
+            var entries = index.RootElement.GetProperty("entries").EnumerateObject().ToArray();
             Need(entries.Length is > 0 and <= 1000, "invalid_audio_index_count");
             using FileStream pack = File.OpenRead(packPath);
             List<(long Start, long End)> ranges = [];

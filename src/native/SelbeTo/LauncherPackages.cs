@@ -24,7 +24,7 @@ internal sealed class LauncherPackages : IDisposable
   Directory.CreateDirectory(root);
  }
  internal static bool ValidId(string value)=>Regex.IsMatch(value,"\\A[a-z][a-z0-9_-]{1,48}\\z");
- internal static string Canonical(LauncherRelease p){const string n="\n";return string.Join(n,"SELDAVAN_LAUNCHER_PACKAGE_V1",p.id,"windows-x64",p.version,p.url,p.sha256,p.bytes.ToString(CultureInfo.InvariantCulture),p.entryPoint,p.notes);}
+ internal static string Canonical(LauncherRelease p)=>string.Join("\n","SELDAVAN_LAUNCHER_PACKAGE_V1",p.id,"windows-x64",p.version,p.url,p.sha256,p.bytes.ToString(CultureInfo.InvariantCulture),p.entryPoint,p.notes);
  internal static bool Verify(LauncherRelease p,string publicKey){try{
   if(!ValidId(p.id)||!Regex.IsMatch(p.version,"\\A\\d+\\.\\d+\\.\\d+\\z")||!Regex.IsMatch(p.sha256,"\\A[a-f0-9]{64}\\z")||p.bytes<1||p.bytes>2147483648L||!SafeRelative(p.entryPoint)||!p.entryPoint.EndsWith(".exe",StringComparison.OrdinalIgnoreCase))return false;
   if(!NavigationPolicy.Trusted(p.url)&&!NavigationPolicy.TrustedLocal(p.url))return false;

@@ -67,31 +67,24 @@ internal sealed class NativeOutput : IDisposable
         if (type == "prepare")
         {
             if (destinations.Count >= 3) throw new InvalidOperationException("too_many_pending_files");
-            string? path = null;
-            if (path == null)
+            using var dialog = new SaveFileDialog
             {
-                using var dialog = new SaveFileDialog
-                {
-                    FileName = NavigationPolicy.Filename(Text(message, "name")),
-                    OverwritePrompt = true,
-                    AddExtension = true,
-                    Title = "حفظ الملف / Save file"
-                };
-                if (dialog.ShowDialog(owner) != DialogResult.OK) return new { Success = false, Canceled = true };
-                path = dialog.FileName;
-            }
+                FileName = NavigationPolicy.Filename(Text(message, "name")),
+                OverwritePrompt = true,
+                AddExtension = true,
+                Title = "حفظ الملف / Save file"
+            };
+            if (dialog.ShowDialog(owner) != DialogResult.OK) return new { Success = false, Canceled = true };
             var generated = Guid.NewGuid().ToString("N");
-            destinations.Add(generated, new Destination(path, generation));
+            destinations.Add(generated, new Destination(dialog.FileName, generation));
             return new { Success = true, Canceled = false, Ticket = generated };
         }
         if (type == "print")
         {
-            var printGeneration = generation;
-            var printApp = app;
             var width = message.TryGetProperty("paperWidth", out var rawWidth) && rawWidth.TryGetDouble(out var parsedWidth) ? parsedWidth : 210;
             var height = message.TryGetProperty("paperHeight", out var rawHeight) && rawHeight.TryGetDouble(out var parsedHeight) ? parsedHeight : 297;
             if (!double.IsFinite(width) || !double.IsFinite(height) || width < 80 || width > 420 || height < 80 || height > 594) throw new InvalidOperationException("invalid_paper_size");
-            await Consume(message, "print", printGeneration, printApp);
+            await Consume(message, "print", generation, app);
             core.ShowPrintUI(CoreWebView2PrintDialogKind.System);
             return new { Success = true, Accepted = "os_print_dispatched" };
         }
@@ -118,9 +111,7 @@ internal sealed class NativeOutput : IDisposable
         destinations.Remove(ticket);
         using (destination)
         {
-            var expectedGeneration = generation;
-            var expectedApp = app;
-            await Consume(message, "save", expectedGeneration, expectedApp);
+            await Consume(message, "save", generation, app);
             var temporary = destination.Path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
