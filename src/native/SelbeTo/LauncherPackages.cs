@@ -1,4 +1,3 @@
-using SelbeTo;
 using Microsoft.CSharp.RuntimeBinder;
 using System.Globalization;
 using System.IO.Compression;
@@ -6,7 +5,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using System.Runtime.CompilerServices;
 
 namespace LanleLia;
 internal sealed class LauncherPackages : IDisposable
