@@ -149,6 +149,16 @@ public sealed class LauncherTests : IDisposable
     }
 
     [Fact]
+    public async Task InstallRefusedBeforeItsDownloadLeavesNoTransferBehind()
+    {
+        var apps = Path.Combine(root, "apps");
+        Directory.Delete(apps);
+        Directory.CreateSymbolicLink(apps, Directory.CreateDirectory(Path.Combine(root, "elsewhere")).FullName);
+        for (var attempt = 0; attempt < 2; attempt++)
+            Assert.Equal("linked_directory_blocked", (await Assert.ThrowsAsync<InvalidOperationException>(() => Install())).Message);
+    }
+
+    [Fact]
     public async Task ZipThatEscapesItsFolderIsRefused()
     {
         var error = await Assert.ThrowsAsync<InvalidOperationException>(() => Install(zip: Zip("../app.exe")));

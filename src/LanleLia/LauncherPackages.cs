@@ -108,8 +108,8 @@ internal sealed class LauncherPackages : IDisposable
       if(transfer!=null)throw new InvalidOperationException("download_busy");
       var installed=Installed(app);if(installed!=null&&Version.Parse(release.version)<=Version.Parse(installed.version))throw new InvalidOperationException("version_already_installed");
       EnsureNotRunning(Child(app));
-      transfer=new CancellationTokenSource();var token=transfer.Token;var temp=Path.Combine(root,".staging-"+Guid.NewGuid().ToString("N"));NoLinks(root);Directory.CreateDirectory(temp);var zip=Path.Combine(temp,"package.zip");
-      try{
+      transfer=new CancellationTokenSource();var token=transfer.Token;var temp=Path.Combine(root,".staging-"+Guid.NewGuid().ToString("N"));
+      try{NoLinks(root);Directory.CreateDirectory(temp);var zip=Path.Combine(temp,"package.zip");
       var origin=isTestTransport?null:activeOrigin?.Invoke();var downloadUrl=!string.IsNullOrEmpty(origin)&&NavigationPolicy.TrustedLocal(origin)&&Uri.TryCreate(release.url,UriKind.Absolute,out var cdnUri)?origin.TrimEnd('/')+cdnUri.AbsolutePath:release.url;
        using(var response=await GetWithLocalFallbackAsync(downloadUrl,isTestTransport?null:release.url,token))
        {response.EnsureSuccessStatusCode();if(response.Content.Headers.ContentLength is {} length&&length!=release.bytes)throw new InvalidOperationException("package_size_mismatch");
