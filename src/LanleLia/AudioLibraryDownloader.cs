@@ -197,7 +197,7 @@ sealed class AudioLibraryDownloader(AudioLibraryCatalog catalog, string director
                         try { RemoveOwned(Unpacked(asset)); if (discardPartial()) { RemoveOwned(Part(asset)); currentPartBytes = 0; Update("missing"); } }
                         catch (IOException) { Update("error", "audio_cleanup_failed"); }
                     }
-                    try { if (!Snapshot().Installed) { MeasurePartial(); availableBytes = freeBytes(); requiredBytes = RequiredSpace(); if (discardPartial()) Update(verified.Count > 0 ? "paused" : "missing"); else Update(null, Snapshot().Error); Persist(); } }
+                    try { if (!Snapshot().Installed) { MeasurePartial(); availableBytes = freeBytes(); requiredBytes = RequiredSpace(); if (discardPartial() && Snapshot().Error != "audio_cleanup_failed") Update(verified.Count > 0 ? "paused" : "missing"); else Update(null, Snapshot().Error); Persist(); } }
                     catch (IOException ex) { Update("error", Code(ex)); }
                     finally { ownership.Dispose(); }
                 }
