@@ -15,6 +15,7 @@ internal sealed class AppWindow : Form
     private readonly Label status;
     private readonly string[] args;
     private readonly Button retry;
+    private Button install;
     private bool starting;
     private bool closing;
     private bool mayClose;
@@ -61,7 +62,7 @@ internal sealed class AppWindow : Form
     private async Task Start()
     {
         if (starting) return;
-        starting = true; retry.Visible = false; status.Visible = false;
+        starting = true; retry.Visible = false; status.Visible = false; install?.Dispose();
         try
         {
             origin = "https://mrtechiq.com";
@@ -126,7 +127,7 @@ internal sealed class AppWindow : Form
             status.Visible = true;
             status.BringToFront();
             status.Text = "Microsoft WebView2 is required. Install it from Microsoft, then reopen this application.";
-            var install = new Button { Text = "Install Microsoft WebView2", AutoSize = true, Dock = DockStyle.Bottom }; install.Click += (a, b) => External("https://go.microsoft.com/fwlink/p/?LinkId=2124703"); Controls.Add(install); retry.Visible = true;
+            install = new Button { Text = "Install Microsoft WebView2", AutoSize = true, Dock = DockStyle.Bottom }; install.Click += (a, b) => External("https://go.microsoft.com/fwlink/p/?LinkId=2124703"); Controls.Add(install); retry.Visible = true;
         }
         catch (Exception exception) { status.Visible = true; status.BringToFront(); retry.BringToFront(); status.Text = "Could not open " + app.name + ". / تعذر فتح التطبيق.\n" + exception.Message; retry.Visible = true; }
         finally { starting = false; }
